@@ -31,14 +31,9 @@ public class Object
 
     public override int GetHashCode() => id;
 
+    // Destroys a game object with its components and children; only objects are destroyed here.
     public static void Destroy(Object obj)
     {
-        if (obj is Component component)
-        {
-            component.destroyed = true;
-            component.gameObject.components.Remove(component);
-            return;
-        }
         if (obj is GameObject go)
         {
             foreach (Transform child in go.transform)
