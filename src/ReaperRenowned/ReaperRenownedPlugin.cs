@@ -164,7 +164,7 @@ public class ReaperRenownedPlugin : BaseUnityPlugin
                 prefix: new HarmonyMethod(typeof(WeavelightOrbPatches), nameof(WeavelightOrbPatches.SpawnAndFlingPrefix)),
                 finalizer: new HarmonyMethod(typeof(WeavelightOrbPatches), nameof(WeavelightOrbPatches.SpawnAndFlingFinalizer))));
 
-        Logger.LogInfo($"Plugin {Name} (io.github.bellara.reaper_renowned) has loaded!");
+        Logger.LogInfo($"Plugin {Name} ({Id}) has loaded!");
     }
 
     /// <summary>
@@ -271,9 +271,9 @@ public class ReaperRenownedPlugin : BaseUnityPlugin
         var configVersion = Config.Bind("Internal", "ConfigVersion", 0,
             new ConfigDescription("Used by the mod to update old defaults. Do not change.",
                 tags: new ConfigurationManagerAttributes { Browsable = false }));
-        if (configVersion.Value < 0)
+        if (configVersion.Value < CurrentConfigVersion)
         {
-            configVersion.Value = 0;
+            configVersion.Value = CurrentConfigVersion;
         }
     }
 
